@@ -87,7 +87,7 @@ public sealed class WeaponbreakerPlugin : BaseUnityPlugin
         _configSync = null;
         _parryRouter = null;
         WeaponbreakerPatches.Shutdown();
-        _harmony.UnpatchSelf();
+        _harmony.UnpatchAll(PluginGuid);
         _battleService = null;
     }
 
