@@ -37,6 +37,7 @@ public class SettingsTests
     {
         using var w = World("{ not json");
 
+        Assert.Contains("[Warning", w.Log);
         var file = JsonSerializer.Deserialize<WeaponbreakerOptions>(File.ReadAllText(w.OptionsPath));
         Assert.Equal(1, file.DisarmBalanceVersion);
         foreach (var o in new[] { file, Options(w) })
