@@ -99,10 +99,10 @@ public class CombatTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, 0.4f, true)]
-    [InlineData(true, 0.4f, false)]
-    [InlineData(true, 1f, true)]
-    public void BowHit_HiddenOrOrdinaryChance_WithLaunchSkill(bool alerted, float chance, bool drops)
+    [InlineData(false, "0.4", true)]
+    [InlineData(true, "0.4", false)]
+    [InlineData(true, "1", true)]
+    public void BowHit_HiddenOrOrdinaryChance_WithLaunchSkill(bool alerted, string chance, bool drops)
     {
         var s = Skeleton($"[Enemies.Skeleton]\nEnemyWeaponDisarmChance = {chance}\n");
         if (alerted) AccessTools.Method(typeof(MonsterAI), "SetAlerted").Invoke(s.GetComponent<MonsterAI>(), new object[] { true });
@@ -241,9 +241,9 @@ public class CombatTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0f, 35, false)] // rolls 0.011
-    [InlineData(1f, 12, true)] // rolls 0.995
-    public void TryDisarm_ZeroNeverPasses_AboveOneAlways(float chance, int seed, bool drops)
+    [InlineData("0", 35, false)] // rolls 0.011
+    [InlineData("1", 12, true)] // rolls 0.995
+    public void TryDisarm_ZeroNeverPasses_AboveOneAlways(string chance, int seed, bool drops)
     {
         var s = Skeleton($"[Enemies.Skeleton]\nEnemyWeaponDisarmChance = {chance}\n", skill: 100);
         UnityEngine.Random.InitState(seed);
