@@ -54,7 +54,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
     }
 
     /// <summary>The logger and the .cfg file come from the class's [BepInPlugin].</summary>
@@ -147,17 +146,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDescription description)
         {
             ConfigFile = file;
-            Section = section;
-            Key = key;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
     }
@@ -167,8 +162,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
-            : base(file, section, key, description)
+        internal ConfigEntry(ConfigFile file, T value, ConfigDescription description)
+            : base(file, description)
         {
             _value = Clamp(value);
         }
@@ -220,7 +215,7 @@ namespace BepInEx.Configuration
         {
             if (_entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
             var value = _fileValues.TryGetValue((section, key), out var text) ? Parse(text, defaultValue) : defaultValue;
-            var entry = new ConfigEntry<T>(this, section, key, value, configDescription);
+            var entry = new ConfigEntry<T>(this, value, configDescription);
             _entries[(section, key)] = entry;
             Save();
             return entry;

@@ -68,7 +68,7 @@ namespace EpicLoot
             var magicItem = new MagicItem { Rarity = rarity };
             for (int i = 0; i <= (int)rarity && available.Count > 0; i++)
             {
-                int index = RollWeighted(available.Select(_ => 1f).ToArray());
+                int index = System.Math.Min((int)(UnityEngine.Random.value * available.Count), available.Count - 1);
                 magicItem.Effects.Add(new MagicItemEffect
                 {
                     EffectType = available[index],

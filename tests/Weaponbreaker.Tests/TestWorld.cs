@@ -20,8 +20,8 @@ namespace Weaponbreaker.Tests;
 /// </summary>
 internal sealed class TestWorld : IDisposable
 {
-    internal const float FrameSeconds = 0.05f;
-    internal const long LocalUid = 1L;
+    private const float FrameSeconds = 0.05f;
+    private const long LocalUid = 1L;
 
     private GameObject _pluginObject;
 
