@@ -356,6 +356,16 @@ namespace Weaponbreaker.Breaker.Configuration
         private static EnemyOptions ReadLegacyRule(ConfigFile config, string ruleId)
         {
             string section = "Enemies." + ruleId;
+            // Nothing binds legacy sections, and TryGetEntry only finds bound entries. Keys the
+            // file still holds wait among its orphaned entries, so those are bound first.
+            Dictionary<ConfigDefinition, string> orphaned = (Dictionary<ConfigDefinition, string>)HarmonyLib.AccessTools
+                .Property(typeof(ConfigFile), "OrphanedEntries").GetValue(config, null);
+            if (orphaned.ContainsKey(new ConfigDefinition(section, "Enabled")))
+                config.Bind(section, "Enabled", true);
+            if (orphaned.ContainsKey(new ConfigDefinition(section, "EnemyWeaponDisarmChance")))
+                config.Bind(section, "EnemyWeaponDisarmChance", 0f);
+            if (orphaned.ContainsKey(new ConfigDefinition(section, "PlayerDisarmChance")))
+                config.Bind(section, "PlayerDisarmChance", 0f);
             ConfigEntry<bool> enabled;
             ConfigEntry<float> enemyChance;
             ConfigEntry<float> playerChance;

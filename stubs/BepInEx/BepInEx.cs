@@ -188,16 +188,32 @@ namespace BepInEx.Configuration
         private T Clamp(T value) => Description?.AcceptableValues is null ? value : (T)Description.AcceptableValues.Clamp(value);
     }
 
+    /// <summary>The section and key of a setting.</summary>
+    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    {
+        public ConfigDefinition(string section, string key)
+        {
+            Section = section;
+            Key = key;
+        }
+
+        public string Section { get; }
+        public string Key { get; }
+
+        public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
+        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
+        public override int GetHashCode() => (Section, Key).GetHashCode();
+    }
+
     /// <summary>
     /// Reads and writes a .cfg file of [Section] headers and "Key = value" lines. Values the file
-    /// holds that nothing has bound yet are kept and written back.
+    /// holds that nothing has bound yet stay orphaned entries, are written back, and are taken
+    /// over by the first Bind of their section and key.
     /// </summary>
-    public sealed class ConfigFile
+    public class ConfigFile
     {
-        private readonly Dictionary<(string Section, string Key), ConfigEntryBase> _entries =
-            new Dictionary<(string Section, string Key), ConfigEntryBase>();
-        private readonly Dictionary<(string Section, string Key), string> _fileValues =
-            new Dictionary<(string Section, string Key), string>();
+        private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries =
+            new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -213,30 +229,29 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (_entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
-            var value = _fileValues.TryGetValue((section, key), out var text) ? Parse(text, defaultValue) : defaultValue;
+            var definition = new ConfigDefinition(section, key);
+            if (_entries.TryGetValue(definition, out var bound)) return (ConfigEntry<T>)bound;
+            var value = OrphanedEntries.TryGetValue(definition, out var text) ? Parse(text, defaultValue) : defaultValue;
+            OrphanedEntries.Remove(definition);
             var entry = new ConfigEntry<T>(this, value, configDescription);
-            _entries[(section, key)] = entry;
+            _entries[definition] = entry;
             Save();
             return entry;
         }
 
-        /// <summary>Finds a bound entry, or binds one for a value the file holds.</summary>
+        protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
+
+        /// <summary>Finds a bound entry only, never an orphaned value.</summary>
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
         {
-            if (_entries.TryGetValue((section, key), out var bound) || _fileValues.ContainsKey((section, key)))
-            {
-                entry = bound as ConfigEntry<T> ?? Bind(section, key, default(T));
-                return true;
-            }
-
-            entry = null;
-            return false;
+            _entries.TryGetValue(new ConfigDefinition(section, key), out var bound);
+            entry = bound as ConfigEntry<T>;
+            return entry != null;
         }
 
         public void Save()
         {
-            var values = _fileValues.ToDictionary(pair => pair.Key, pair => pair.Value);
+            var values = OrphanedEntries.ToDictionary(pair => pair.Key, pair => pair.Value);
             foreach (var pair in _entries) values[pair.Key] = Format(pair.Value.BoxedValue);
             var lines = new List<string>();
             foreach (var section in values.GroupBy(pair => pair.Key.Section).OrderBy(group => group.Key, StringComparer.Ordinal))
@@ -265,7 +280,7 @@ namespace BepInEx.Configuration
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 var split = line.IndexOf('=');
-                if (split > 0) _fileValues[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
+                if (split > 0) OrphanedEntries[new ConfigDefinition(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
             }
         }
 
