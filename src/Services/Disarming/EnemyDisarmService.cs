@@ -117,12 +117,12 @@ internal sealed class EnemyDisarmService
         if (!_weaponProvider.TryGetEnemyWeapon(enemy, out var weapon, out var rule, out var enemyConfig))
         { _logger.LogInfo($"[Bow] Skipped: target='{enemy.name}' has no enabled supported weapon rule; weapon='{enemy.GetCurrentWeapon()?.m_dropPrefab?.name}'."); return; }
 
-        var skillMultiplier = backstabApplied ? HiddenBowDisarmChanceMultiplier : OrdinaryBowDisarmChanceMultiplier;
+        var bowMultiplier = backstabApplied ? HiddenBowDisarmChanceMultiplier : OrdinaryBowDisarmChanceMultiplier;
         var offensiveMultiplier = WeaponProvider.GetOffensiveSkillMultiplier(hit.m_skillLevel);
         // For example, base 0.3 × 2 (hidden) × 1.1 = 0.66. An ordinary hit gives 0.3 × 0.6 × 1.1 =
         // 0.198.
-        var chance = enemyConfig.EnemyWeaponDisarmChance * skillMultiplier * offensiveMultiplier;
-        _logger.LogInfo($"[Bow] Chance: enemy={enemy.GetZDOID()}, backstabApplied={backstabApplied}, base={enemyConfig.EnemyWeaponDisarmChance:F3}, bowMultiplier={skillMultiplier:F3}, launchSkill={hit.m_skillLevel:F1}, skillMultiplier={offensiveMultiplier:F3}, final={Mathf.Clamp01(chance):F3}.");
+        var chance = enemyConfig.EnemyWeaponDisarmChance * bowMultiplier * offensiveMultiplier;
+        _logger.LogInfo($"[Bow] Chance: enemy={enemy.GetZDOID()}, backstabApplied={backstabApplied}, base={enemyConfig.EnemyWeaponDisarmChance:F3}, bowMultiplier={bowMultiplier:F3}, launchSkill={hit.m_skillLevel:F1}, skillMultiplier={offensiveMultiplier:F3}, final={Mathf.Clamp01(chance):F3}.");
         TryDisarm(enemy, weapon, rule, chance, backstabApplied ? "hidden bow hit" : "bow hit");
     }
 

@@ -57,12 +57,12 @@ internal sealed class PlayerDisarmService
 
         // When dual wield is allowed, the integration's multiplier wins if it supplies one;
         // otherwise the normal defensive multiplier is used.
-        var dualWieldMultiplier = _configuration.AllowDualWield && _dualWield.TryGetDefensiveSkillMultiplier(player, weapon, out var multiplier)
+        var defensiveMultiplier = _configuration.AllowDualWield && _dualWield.TryGetDefensiveSkillMultiplier(player, weapon, out var multiplier)
             ? multiplier
             : WeaponProvider.GetDefensiveSkillMultiplier(player, weapon);
 
         // For example, 0.2 × 0.8 = 0.16. Results above 1 are clamped to a certain disarm.
-        var chance = enemyConfig.PlayerDisarmChance * dualWieldMultiplier;
+        var chance = enemyConfig.PlayerDisarmChance * defensiveMultiplier;
         if (UnityEngine.Random.value > Mathf.Clamp01(chance)) return;
 
         if (_weaponState.TryDropPlayerWeapon(player, enemy))
