@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using BepInEx.Logging;
 using HarmonyLib;
 using Weaponbreaker.Breaker.Configuration;
 using Weaponbreaker.Breaker.Services.Disarming;
@@ -18,11 +19,11 @@ namespace Weaponbreaker.Breaker.Detection
         private static BattleService _battleService;
         private static WeaponStateService _weaponState;
         private static WeaponbreakerConfigSync _configSync;
-        private static BepInEx.Logging.ManualLogSource _logger;
+        private static ManualLogSource _logger;
         private static float _nextErrorLog;
 
         public static void Initialize(BattleService battleService, WeaponStateService weaponState, WeaponbreakerConfigSync configSync,
-            BepInEx.Logging.ManualLogSource logger)
+            ManualLogSource logger)
         {
             _battleService = battleService ?? throw new ArgumentNullException(nameof(battleService));
             _weaponState = weaponState ?? throw new ArgumentNullException(nameof(weaponState));
@@ -45,25 +46,25 @@ namespace Weaponbreaker.Breaker.Detection
         /// A transpiler that can't find its pattern makes harmony.Patch fail. Nothing catches that
         /// here, so the patches listed after it are never applied.
         /// </summary>
-        public static void ApplyPatches(HarmonyLib.Harmony harmony)
+        public static void ApplyPatches(Harmony harmony)
         {
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(Humanoid), "BlockAttack",
+            Patch(harmony, AccessTools.Method(typeof(Humanoid), "BlockAttack",
                 new[] { typeof(HitData), typeof(Character) }), postfixName: nameof(HumanoidBlockAttackPostfix),
                 transpilerName: nameof(HumanoidBlockAttackTranspiler));
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(Character), nameof(Character.Damage), new[] { typeof(HitData) }),
+            Patch(harmony, AccessTools.Method(typeof(Character), nameof(Character.Damage), new[] { typeof(HitData) }),
                 postfixName: null, prefixName: nameof(CharacterDamagePrefix));
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(Character), "RPC_Damage", new[] { typeof(long), typeof(HitData) }),
+            Patch(harmony, AccessTools.Method(typeof(Character), "RPC_Damage", new[] { typeof(long), typeof(HitData) }),
                 postfixName: nameof(CharacterRpcDamagePostfix), prefixName: nameof(CharacterRpcDamagePrefix),
                 transpilerName: nameof(CharacterRpcDamageTranspiler));
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(Projectile), "OnHit", null),
+            Patch(harmony, AccessTools.Method(typeof(Projectile), "OnHit", null),
                 postfixName: null, transpilerName: nameof(ProjectileOnHitTranspiler));
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(MonsterAI), "UpdateAI", new[] { typeof(float) }),
+            Patch(harmony, AccessTools.Method(typeof(MonsterAI), "UpdateAI", new[] { typeof(float) }),
                 postfixName: null, prefixName: nameof(MonsterAIUpdateAIPrefix));
-            Patch(harmony, HarmonyLib.AccessTools.Method(typeof(ItemDrop), "Load", null),
+            Patch(harmony, AccessTools.Method(typeof(ItemDrop), "Load", null),
                 postfixName: nameof(ItemDropLoadPostfix));
         }
 
-        private static void Patch(HarmonyLib.Harmony harmony, MethodBase original, string postfixName, string prefixName = null,
+        private static void Patch(Harmony harmony, MethodBase original, string postfixName, string prefixName = null,
             string transpilerName = null)
         {
             if (original == null)
@@ -73,9 +74,9 @@ namespace Weaponbreaker.Breaker.Detection
                 return;
             }
 
-            var postfix = postfixName == null ? null : new HarmonyLib.HarmonyMethod(typeof(WeaponbreakerPatches), postfixName);
-            var prefix = prefixName == null ? null : new HarmonyLib.HarmonyMethod(typeof(WeaponbreakerPatches), prefixName);
-            var transpiler = transpilerName == null ? null : new HarmonyLib.HarmonyMethod(typeof(WeaponbreakerPatches), transpilerName);
+            var postfix = postfixName == null ? null : new HarmonyMethod(typeof(WeaponbreakerPatches), postfixName);
+            var prefix = prefixName == null ? null : new HarmonyMethod(typeof(WeaponbreakerPatches), prefixName);
+            var transpiler = transpilerName == null ? null : new HarmonyMethod(typeof(WeaponbreakerPatches), transpilerName);
             harmony.Patch(original, prefix: prefix, postfix: postfix, transpiler: transpiler);
         }
 
@@ -202,7 +203,7 @@ namespace Weaponbreaker.Breaker.Detection
             if (_configSync?.GameplayReady != true) return;
             try
             {
-                var method = HarmonyLib.AccessTools.Method(typeof(Humanoid), "GetCurrentBlocker");
+                var method = AccessTools.Method(typeof(Humanoid), "GetCurrentBlocker");
                 if (method.Invoke(defender, null) is ItemDrop.ItemData blocker)
                     BlockOutcomeTracker.Record(defender, hit, blocker);
             }
@@ -221,7 +222,7 @@ namespace Weaponbreaker.Breaker.Detection
                 attacker == null || ___m_blockTimer < 0f || ___m_blockTimer >= 0.25f)
                 return;
 
-            var getBlocker = HarmonyLib.AccessTools.Method(typeof(Humanoid), "GetCurrentBlocker");
+            var getBlocker = AccessTools.Method(typeof(Humanoid), "GetCurrentBlocker");
             var blocker = getBlocker?.Invoke(__instance, null) as ItemDrop.ItemData;
             // The blocker needs a timed-block bonus above 1. Ranged hits count only when
             // FulingSpearParry.IsSupported accepts the attacking humanoid.

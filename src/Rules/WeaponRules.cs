@@ -30,7 +30,7 @@ internal sealed class WeaponRule
     public string EnemyId { get; }
     public string EnemyPrefabPart { get; }
     public string WeaponNamePart { get; }
-    public System.Collections.Generic.IReadOnlyList<string> WeaponNameParts { get; }
+    public IReadOnlyList<string> WeaponNameParts { get; }
     public bool SuppressWeaponGroup { get; }
     public string FallbackWeaponNamePart { get; }
     public string DropPrefab { get; }
