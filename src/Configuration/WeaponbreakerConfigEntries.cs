@@ -319,7 +319,6 @@ namespace Weaponbreaker.Breaker.Configuration
                 })
                 .Select(delegate(WeaponRule rule) { return ReadLegacyRule(config, rule.Id); })
                 .Where(delegate(EnemyOptions value) { return value != null; })
-                .Select(delegate(EnemyOptions value) { return value; })
                 .ToList();
             if (legacyRules.Count == 0)
             {

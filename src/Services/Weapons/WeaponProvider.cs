@@ -178,7 +178,6 @@ internal sealed class WeaponProvider
 
         string? prefabName = item.m_dropPrefab?.name;
         return string.Equals(prefabName, "Unarmed", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(prefabName, "unarmed", StringComparison.OrdinalIgnoreCase)
             || string.Equals(item.m_shared?.m_name, "$item_unarmed", StringComparison.OrdinalIgnoreCase)
             || string.Equals(item.m_shared?.m_name, "Unarmed", StringComparison.OrdinalIgnoreCase);
     }

@@ -301,7 +301,7 @@ internal sealed class WeaponStateService
         {
             if (ZDOMan.instance is null || ZDOMan.instance.GetZDO(new ZDOID(dropOwner, (uint)dropId)) is not null)
             {
-            return _returningEnemies.Contains(enemyKey);
+                return _returningEnemies.Contains(enemyKey);
             }
 
             RestoreCombatTarget(enemy, monsterAi);
