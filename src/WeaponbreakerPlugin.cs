@@ -58,12 +58,7 @@ public sealed class WeaponbreakerPlugin : BaseUnityPlugin
         // ready.
         _parryRouter = new ParryEventRouter(
             () => configSync.GameplayReady,
-            (attacker, weapon, delta, isSideParry) => enemyDisarm.TryOwnedPerfectParry(
-                attacker,
-                weapon,
-                delta,
-                isSideParry
-            ),
+            enemyDisarm.TryOwnedPerfectParry,
             Logger
         );
         // The router needs enemyDisarm and enemyDisarm needs the router, so this link can only be
