@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using HarmonyLib;
 using UnityEngine;
 using Weaponbreaker.Breaker.Configuration;
 using Weaponbreaker.Breaker.Services.Disarming;
@@ -14,9 +13,6 @@ namespace Weaponbreaker.Tests;
 public class MultiplayerTests
 {
     private const string Request = "Weaponbreaker.RequestConfigV2", Config = "Weaponbreaker.SyncConfigV2";
-
-    private static WeaponbreakerConfigSync Sync(TestWorld w) =>
-        Traverse.Create(w.Plugin).Field("_configSync").GetValue<WeaponbreakerConfigSync>();
 
     private static (long Target, string Method, object[] Parameters)[] Sent(TestWorld w, string method) =>
         w.Rpc.Sent.Where(s => s.Method == method).ToArray();
@@ -66,7 +62,7 @@ public class MultiplayerTests
     {
         using var w = new TestWorld();
         w.Frames(0.1f);
-        var sync = Sync(w);
+        var sync = w.ConfigSync;
         Assert.True(sync.GameplayReady);
         Assert.True(sync.RuntimeOptions.Enabled);
         Assert.Equal(0.56f, sync.RuntimeOptions.Enemies["Skeleton"].EnemyWeaponDisarmChance);
@@ -114,7 +110,7 @@ public class MultiplayerTests
         Assert.Equal(3, Sent(w, Request).Length);
 
         w.Rpc.HandleRoutedRPC(9, Config, Payload());
-        var sync = Sync(w);
+        var sync = w.ConfigSync;
         var o = sync.RuntimeOptions;
         Assert.True(sync.GameplayReady);
         Assert.Equal((true, 0.42f, false, true),
@@ -154,8 +150,8 @@ public class MultiplayerTests
         if (char.IsDigit(c[0])) p = p.PadRight(int.Parse(c));
 
         w.Rpc.HandleRoutedRPC(c == "sender" ? 5 : 9, Config, p);
-        Assert.Equal(applied, Sync(w).GameplayReady);
-        Assert.Equal(applied, Sync(w).RuntimeOptions.Enabled);
+        Assert.Equal(applied, w.ConfigSync.GameplayReady);
+        Assert.Equal(applied, w.ConfigSync.RuntimeOptions.Enabled);
     }
 
     [Theory]

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using HarmonyLib;
-using Weaponbreaker.Breaker;
 using Weaponbreaker.Breaker.Configuration;
 using Weaponbreaker.Breaker.Rules;
 using Xunit;
@@ -82,7 +81,7 @@ public class SettingsTests
     {
         using var w = new TestWorld();
         w.Frames(.1f);
-        var sync = Sync(w);
+        var sync = w.ConfigSync;
         Assert.True(sync.RuntimeOptions.Enabled);
 
         w.Stop();
@@ -125,11 +124,8 @@ public class SettingsTests
         if (cfg != null) File.WriteAllText(Path.Combine(dir, "velvonex.Weaponbreaker.cfg"), cfg);
     });
 
-    private static WeaponbreakerConfigSync Sync(TestWorld w) =>
-        (WeaponbreakerConfigSync)AccessTools.Field(typeof(WeaponbreakerPlugin), "_configSync").GetValue(w.Plugin);
-
     private static WeaponbreakerOptions Options(TestWorld w) =>
-        (WeaponbreakerOptions)AccessTools.Field(typeof(WeaponbreakerConfigSync), "_localOptions").GetValue(Sync(w));
+        (WeaponbreakerOptions)AccessTools.Field(typeof(WeaponbreakerConfigSync), "_localOptions").GetValue(w.ConfigSync);
 
     private static void Check(EnemyOptions e, bool on, float enemy, float player, bool over, float? enchant) =>
         Assert.Equal((on, enemy, player, over, enchant),

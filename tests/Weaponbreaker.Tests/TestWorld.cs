@@ -7,6 +7,7 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using Weaponbreaker.Breaker;
+using Weaponbreaker.Breaker.Configuration;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,6 +52,9 @@ internal sealed class TestWorld : IDisposable
     internal string OptionsPath => Path.Combine(ConfigFolder, "weaponbreakerConfigs.json");
     internal string CfgPath => Path.Combine(ConfigFolder, "velvonex.Weaponbreaker.cfg");
     internal WeaponbreakerPlugin Plugin { get; private set; }
+    /// <summary>The plugin's config sync, which the host's frames drive.</summary>
+    internal WeaponbreakerConfigSync ConfigSync =>
+        (WeaponbreakerConfigSync)AccessTools.Field(typeof(WeaponbreakerPlugin), "_configSync").GetValue(Plugin);
     internal ZNet Net { get; }
     internal ZRoutedRpc Rpc { get; }
     internal ObjectDB ObjectDb { get; }
